@@ -321,7 +321,7 @@ public class BackendController : MonoBehaviour {
 		});
 
 	}
-	public void SaveMy(System.Action<bool> callback) {
+	public void SaveMy(System.Action<bool> callback = null) {
 
 		SaveUserData((bool result1, string key1) => {
 			SavePublicProfile((bool result2, string key2) => {
@@ -655,7 +655,7 @@ public class BackendController : MonoBehaviour {
 	}
 
 	public static string GetQuestionCSVVersion() {
-		return PlayerPrefs.GetString("QuestionCSVVersion", "1");
+		return PlayerPrefs.GetString("QuestionXMLVersion", "1");
 	}
 
 

@@ -34,6 +34,9 @@ public class BannerResizer : MonoBehaviour {
     }
 
     void Start () {
+        fullSize = container.sizeDelta;
+        fullPos = container.transform.localPosition;
+
         // Subscribed so the full size comes back when ads are disabled at run time.
         AdsController.instance.OnAdsDisabledEvent += UpdateSize;
         UpdateSize();

@@ -1,0 +1,258 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// One test a job of the game, played through the example's scenes as a player would.
+/// </summary>
+public class JobTests : GameTest {
+
+	[Fact]
+	public void StartLoadsQuestionsLogsInAndShowsTheTitle() {
+		Assert.Contains("Loading bundled XML questions.", log.ToString());
+		Assert.Contains("Saved questions CSV file", log.ToString());
+		Assert.NotNull(BackendController.instance.GetQuestionByNumber(500));
+		Assert.Equal("2", BackendController.GetQuestionCSVVersion());
+		Assert.True(BackendController.instance.hasStarted);
+		Assert.Equal("150", TextOf("Coins"));
+		Assert.Equal(5, Enumerable.Range(1, 5).Count(i => Shown("Heart" + i)));
+
+		Engine.Quit();
+		Engine.Reset();
+		log.GetStringBuilder().Clear();
+		Program.Start(dataPath);
+		Assert.Contains("found newer version stored", log.ToString());
+		Assert.DoesNotContain("Saved questions CSV file", log.ToString());
+	}
+
+	[Fact]
+	public void StandardPlayAnswersAQuestionAndMovesOn() {
+		Do("click Play");
+		Assert.Equal(196, GameplayController.question.number);
+		Assert.Equal("Comb", GameplayController.area);
+		Assert.Equal(1.25f, Game.image.transform.localScale.x, 3);
+
+		Answer(Correct());
+		Do("wait 2");
+		Assert.Equal(0.25f, Game.image.transform.localScale.x, 3);
+		Assert.Equal(1, Data.GetOrUpdateViewedQuestionsStandard());
+		Assert.StartsWith("A rooster's comb", TextOf("FunFactText"));
+
+		Do("click Next");
+		Assert.Equal(291, GameplayController.question.number);
+		Assert.Equal("Stripes", GameplayController.area);
+		Assert.Equal("2", TextOf("QuestionNumber"));
+	}
+
+	[Fact]
+	public void WrongAnswersCostLivesAndTheQuestionResumes() {
+		Do("click Play");
+		AnswerButton wrong = Wrong();
+		Answer(wrong);
+		Assert.Equal(4, Data.GetOrUpdateLives());
+		Assert.True(Locked(wrong));
+		Assert.Equal(3, Game.answerButtons.Count(a => !Locked(a)));
+
+		Data.GetOrUpdateLives(-3);
+		string[] order = Game.answerButtons.Select(a => a.answerText.text).ToArray();
+		Answer(Wrong());
+		Do("wait 1");
+		Assert.True(Shown("NoMoreLivesPopup"));
+		Do("click LivesClose", "wait 0.5");
+		Assert.True(TitleController.instance != null);
+
+		Data.GetOrUpdateLives(5);
+		Do("click Play");
+		Assert.Equal(196, GameplayController.question.number);
+		Assert.Equal(order, Game.answerButtons.Select(a => a.answerText.text).ToArray());
+		Assert.Equal(2, Game.answerButtons.Count(Locked));
+	}
+
+	[Fact]
+	public void BoostersZoomOutAndClearAnAnswerForCoins() {
+		Do("click Play", "click ZoomBooster");
+		Assert.Equal("5", TextOf("ZoomLeft"));
+		Do("click ZoomPay", "wait 1");
+		Assert.Equal(90, Data.GetOrUpdateCoins());
+		Assert.Equal(1.05f, Game.image.transform.localScale.x, 3);
+
+		Do("click ClearBooster", "click ClearPay");
+		Assert.Equal(30, Data.GetOrUpdateCoins());
+		Assert.Equal(3, Game.answerButtons.Count(a => a.gameObject.activeSelf));
+
+		Do("click ZoomBooster", "click ZoomPay");
+		Assert.True(Shown("StorePopup"));
+		Assert.True(Shown("ZoomPopup"));
+		Assert.Equal(30, Data.GetOrUpdateCoins());
+	}
+
+	[Fact]
+	public void EndlessRunClimbsContinuesAndEnds() {
+		Do("click Endless");
+		Assert.Equal(GameplayController.Mode.Endless, GameplayController.mode);
+		Assert.True(Shown("EndlessIntro"));
+		Assert.Equal("Level 1", TextOf("CurrentLevel"));
+		Assert.Equal("Level 1", TextOf("EndlessBest"));
+		Do("click EndlessIntroClose");
+
+		Answer(Wrong());
+		Do("wait 2", "click Next");
+		Assert.True(Shown("EndlessFail"));
+		Do("click EndlessFailPay");
+		Assert.Equal(50, Data.GetOrUpdateCoins());
+		Assert.Equal("Level 2", TextOf("CurrentLevel"));
+
+		Answer(Correct());
+		Assert.Equal(2, Data.GetEndlessScore());
+		Do("wait 2", "click Next");
+		Assert.Equal("Level 3", TextOf("CurrentLevel"));
+
+		Answer(Wrong());
+		Do("wait 2", "click Next");
+		Assert.True(Shown("EndlessPass"));
+		Do("click EndlessPassClose");
+		Assert.Equal(4, Data.GetOrUpdateLives());
+		Assert.Equal(0, Data.GetEndlessScore());
+		Assert.Equal(2, Data.GetPreviousEndlessHighscore());
+		Assert.True(TitleController.instance != null);
+	}
+
+	[Fact]
+	public void LivesRefillOverTimeForCoinsAndForAVideo() {
+		Data.GetOrUpdateLives(-1);
+		Do("wait 0");
+		Assert.Matches(@"^\d+m \d+s$", TextOf("LivesTimer"));
+		Data.data["next_life_at"] = DateTime.UtcNow.Ticks - 1;
+		Do("wait 0");
+		Assert.Equal("FULL", TextOf("LivesTimer"));
+		Assert.True(Shown("Heart5"));
+
+		Data.GetOrUpdateLives(-5);
+		Data.GetOrUpdateCoins(150);
+		Do("click Play", "click Refill");
+		Assert.Equal(5, Data.GetOrUpdateLives());
+		Assert.Equal(100, Data.GetOrUpdateCoins());
+
+		Data.GetOrUpdateLives(-5);
+		Do("click Play", "click WatchAd");
+		Assert.Equal(1, Data.GetOrUpdateLives());
+		Assert.False(Shown("NoMoreLivesPopup"));
+	}
+
+	[Fact]
+	public void StoreSellsCoinsGivesFreeCoinsAndTurnsAdsOff() {
+		Do("click Play");
+		Answer(Correct());
+		Do("wait 2", "click Next");
+		Assert.Contains("interstitial shown", log.ToString());
+
+		Do("click Store");
+		Assert.Equal("$0.99", TextOf("Buy500Price"));
+		Assert.Equal("+10 Free Coins", TextOf("FreeCoinsPrice"));
+		Assert.Equal(1781, ((RectTransform)Game.transform).sizeDelta.y);
+
+		Do("click Buy500");
+		Assert.Equal(150, Data.GetOrUpdateCoins());
+		Assert.True(AdsController.instance.AdsEnabled());
+
+		BillingStore.PayNextPurchaseForTest();
+		Do("click Buy500");
+		Assert.Equal(650, Data.GetOrUpdateCoins());
+		Assert.False(AdsController.instance.AdsEnabled());
+		Assert.Equal(1920, ((RectTransform)Game.transform).sizeDelta.y);
+
+		Do("click FreeCoins");
+		Assert.Equal(660, Data.GetOrUpdateCoins());
+		Assert.Matches(@"^59m 5\ds$", TextOf("FreeCoinsPrice"));
+		Assert.False(Program.Run("click FreeCoins"));
+	}
+
+	[Fact]
+	public void RatePopupOpensOnceAfterFiveQuestionsAndPaysForAStar() {
+		Assert.False(Shown("RatePopup"));
+		Data.data["number_viewed_standard"] = 5L;
+		Do("click Play", "click Back");
+		Assert.True(Shown("RatePopup"));
+		Do("click Star2");
+		Assert.Equal(250, Data.GetOrUpdateCoins());
+		Assert.Contains("OpenURL: mailto:support@company.example", log.ToString());
+
+		Do("click Play", "click Back");
+		Assert.False(Shown("RatePopup"));
+
+		PlayerPrefs.SetInt("DidRateGame", 0);
+		Do("click Play", "click Back", "click Star5");
+		Assert.Contains("OpenURL: http://links.example/rate", log.ToString());
+	}
+
+	[Fact]
+	public void FacebookSignInLinksTheGamerAndSignOutUnlinks() {
+		Do("click Facebook");
+		Assert.Contains("linking to the current account", log.ToString());
+		Assert.Contains("Successfully linnked Facebook account!", log.ToString());
+		Assert.Equal(FacebookSignIn.TestFirstName, BackendController.instance.myPublicProfile.GetDisplayName());
+
+		Do("click Facebook");
+		Assert.Contains("Unlinked Facebook account.", log.ToString());
+		Assert.False(FacebookController.instance.IsLoggedIn());
+	}
+
+	[Fact]
+	public void PlayerDataIsSavedLoadedAndOtherProfilesAreCached() {
+		GameUp.SessionClient session = null;
+		GameUp.Client.LoginAnonymous(AnalyticsController.userId, s => session = s, null);
+		Data.GetOrUpdateCoins(25);
+		Data.data["next_life_at"] = 9L;
+		BackendController.instance.SaveMy();
+		long savedCoins = 0;
+		session.DatastoreGet("userdata", "myuserdatastoragekey", "me", o => savedCoins = (long)o.Data["coins"], null);
+		Assert.Equal(175, savedCoins);
+
+		var remote = new BackendController.UserData();
+		remote.data["coins"] = 400L;
+		remote.data["next_life_at"] = 7L;
+		session.DatastorePut("userdata", "myuserdatastoragekey", remote.data, GameUp.DatastorePermission.OwnerReadWrite, () => { }, null);
+		BackendController.instance.LoadMy(null);
+		Assert.Equal(400, Data.GetOrUpdateCoins());
+		Assert.Equal(7L, Data.data["next_life_at"]);
+
+		BackendController.instance.ClearPublicProfileCache();
+		GameUp.Client.LoginAnonymous("other device", s => session = s, null);
+		var profile = new BackendController.PublicProfile();
+		profile.data["player_id"] = "other";
+		profile.data["display_name"] = "Sam";
+		session.DatastorePut("profiles", "mypublicprofilestoragekey", profile.data, GameUp.DatastorePermission.PublicReadOwnerWrite, () => { }, null);
+		BackendController.PublicProfile loaded = null;
+		BackendController.instance.LoadOtherPublicProfile("other", p => loaded = p);
+		Assert.Equal("Sam", loaded.GetDisplayName());
+
+		profile.data["display_name"] = "Kim";
+		session.DatastorePut("profiles", "mypublicprofilestoragekey", profile.data, GameUp.DatastorePermission.PublicReadOwnerWrite, () => { }, null);
+		BackendController.instance.LoadOtherPublicProfile("other", p => loaded = p);
+		Assert.Equal("Sam", loaded.GetDisplayName());
+	}
+
+	[Fact]
+	public void NoNetworkWarningOpensOnceUntilClosed() {
+		Application.internetReachability = NetworkReachability.NotReachable;
+		Do("wait 1");
+		Assert.True(Shown("NoNetworkPopup"));
+		Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
+		Do("click NoNetworkOk", "wait 2");
+		Assert.False(Shown("NoNetworkPopup"));
+	}
+
+	[Fact]
+	public void QuestionCsvReadsBackWhatItWrites() {
+		BackendController.Question q = BackendController.instance.GetQuestionByNumber(196);
+		BackendController.Question back = BackendController._LoadQuestionsFromCSV(q.SerializeToCSV())[196];
+		Assert.Equal(q.imageURL, back.imageURL);
+		Assert.Equal(q.factTitle, back.factTitle);
+		Assert.Equal(q.funFacts, back.funFacts);
+		Assert.Equal(q.answers, back.answers);
+		Assert.Equal(q.areas, back.areas);
+		Assert.Equal(q.difficulties, back.difficulties);
+	}
+}

@@ -71,7 +71,7 @@ public class JobTests : GameTest {
 	}
 
 	[Fact]
-	public void BoostersZoomOutAndClearAnAnswerForCoins() {
+	public void BoostersZoomOutAndClearAnAnswerForCoinsOrAVideo() {
 		Do("click Play", "click ZoomBooster");
 		Assert.Equal("5", TextOf("ZoomLeft"));
 		Do("click ZoomPay", "wait 1");
@@ -82,7 +82,13 @@ public class JobTests : GameTest {
 		Assert.Equal(30, Data.GetOrUpdateCoins());
 		Assert.Equal(3, Game.answerButtons.Count(a => a.gameObject.activeSelf));
 
-		Do("click ZoomBooster", "click ZoomPay");
+		Do("click ZoomBooster", "click ZoomAd", "wait 1");
+		Assert.Equal(0.85f, Game.image.transform.localScale.x, 3);
+		Do("click ClearBooster", "click ClearAd");
+		Assert.Equal(2, Game.answerButtons.Count(a => a.gameObject.activeSelf));
+		Do("click ClearBooster");
+		Assert.Matches(@"^59m 5\ds$", TextOf("ClearAdText"));
+		Do("click ClearClose", "click ZoomBooster", "click ZoomPay");
 		Assert.True(Shown("StorePopup"));
 		Assert.True(Shown("ZoomPopup"));
 		Assert.Equal(30, Data.GetOrUpdateCoins());

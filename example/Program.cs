@@ -1,6 +1,6 @@
 // The host's part, which Unity plays in the real game: it builds the objects of each scene in code
 // and sets their public fields, as the scene files would, runs the frames and takes typed commands:
-// "click NAME", "wait SECONDS", "quit". Art and sound are blank placeholders.
+// "click NAME", "wait SECONDS", "network on|off", "quit". Art and sound are blank placeholders.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -47,13 +47,21 @@ public static class Program {
 	public static bool Run(string command) {
 		string[] words = command.Trim().Split(' ', 2);
 		float seconds = 0;
-		bool done = words.Length == 2 && (words[0] == "click" ? Click(words[1]) : words[0] == "wait" && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds));
+		bool done = words.Length == 2 && (words[0] == "click" ? Click(words[1]) : words[0] == "network" ? Network(words[1]) : words[0] == "wait" && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds));
 		Frames(seconds + 0.5f);
 		return done;
 	}
 
 	static void Frames(float seconds) {
 		for (int i = 0; i < Math.Round(seconds / FrameTime); i++) Engine.Frame(FrameTime);
+	}
+
+	/// <summary>
+	/// The device's network setting: "on" or "off".
+	/// </summary>
+	static bool Network(string state) {
+		Application.internetReachability = state == "off" ? NetworkReachability.NotReachable : NetworkReachability.ReachableViaLocalAreaNetwork;
+		return state == "off" || state == "on";
 	}
 
 	/// <summary>
@@ -81,7 +89,7 @@ public static class Program {
 		GameplayController game = GameplayController.instance;
 		if (game != null && game.imageHolder.activeInHierarchy) {
 			Transform t = game.image.transform;
-			lines.Add(string.Format(CultureInfo.InvariantCulture, "image: scale {0:0.###} at ({1:0.#}, {2:0.#})", t.localScale.x, t.localPosition.x, t.localPosition.y));
+			lines.Add(string.Format(CultureInfo.InvariantCulture, "image: scale {0:0.###} at ({1:0.#}, {2:0.#})", t.localScale.x, t.localPosition.x + 0f, t.localPosition.y + 0f));
 		}
 		return string.Join("\n", lines);
 	}

@@ -389,8 +389,9 @@ namespace UnityEngine {
 	public enum AndroidActivityIndicatorStyle { Large }
 
 	public static class Handheld {
-		public static void SetActivityIndicatorStyle(AndroidActivityIndicatorStyle style) { }
-		public static void StartActivityIndicator() { Debug.Log("Activity indicator on"); }
+		static AndroidActivityIndicatorStyle indicatorStyle;
+		public static void SetActivityIndicatorStyle(AndroidActivityIndicatorStyle style) { indicatorStyle = style; }
+		public static void StartActivityIndicator() { Debug.Log("Activity indicator on (" + indicatorStyle + ")"); }
 		public static void StopActivityIndicator() { Debug.Log("Activity indicator off"); }
 	}
 

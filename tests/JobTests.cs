@@ -242,11 +242,9 @@ public class JobTests : GameTest {
 
 	[Fact]
 	public void NoNetworkWarningOpensOnceUntilClosed() {
-		Application.internetReachability = NetworkReachability.NotReachable;
-		Do("wait 1");
+		Do("network off", "wait 1");
 		Assert.True(Shown("NoNetworkPopup"));
-		Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
-		Do("click NoNetworkOk", "wait 2");
+		Do("network on", "click NoNetworkOk", "wait 2");
 		Assert.False(Shown("NoNetworkPopup"));
 	}
 

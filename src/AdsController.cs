@@ -1,9 +1,9 @@
 using UnityEngine;
-using System.Collections.Generic;
 
 /// <summary>
-/// Banner and interstitial ads until a purchase turns them off, and rewarded videos with a wait per
-/// kind (Settings.rewardedAdLimits) since that kind's last paid-out video.
+/// Interstitials until a purchase turns ads off (BannerResizer keeps the banner's strip until then),
+/// and rewarded videos with a wait per kind (Settings.rewardedAdLimits) since that kind's last
+/// paid-out video.
 /// </summary>
 public class AdsController : MonoBehaviour {
 

@@ -1980,6 +1980,7 @@ public class BackendController : MonoBehaviour {
 			answer.Add( (int)((long)data["standard_question_answer2_selected"]));
 			answer.Add( (int)((long)data["standard_question_answer3_selected"]));
 			answer.Add( (int)((long)data["standard_question_answer4_selected"]));
+			answer.RemoveAll(i => i < 0);
 			return answer;
 		}
 		public List<int> GetStoredSelectedIndices() {

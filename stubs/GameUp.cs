@@ -58,7 +58,8 @@ namespace GameUp {
 		}
 
 		/// <summary>
-		/// query is "value.data.FIELD: VALUE"; sort is "value.metadata.updated_at:desc" or ":asc".
+		/// query is "value.data.FIELD: VALUE"; the game sorts only by "value.metadata.updated_at:desc",
+		/// newest first.
 		/// </summary>
 		public void DatastoreQuery(string table, string query, string sort, int limit, Action<DatastoreSearchResultList> success, Action<int, string> error) {
 			int colon = query.IndexOf(':');
@@ -67,9 +68,8 @@ namespace GameUp {
 			var found = Client.store.Values.Where(r => r.table == table && Readable(r))
 				.Select(r => new { r.updatedAt, o = r.ToObject() })
 				.Where(x => x.o.Data.TryGetValue(field, out var v) && Convert.ToString(v) == value);
-			found = sort.EndsWith(":desc") ? found.OrderByDescending(x => x.updatedAt) : found.OrderBy(x => x.updatedAt);
 			var list = new DatastoreSearchResultList();
-			list.Results.AddRange(found.Take(limit).Select(x => x.o));
+			list.Results.AddRange(found.OrderByDescending(x => x.updatedAt).Take(limit).Select(x => x.o));
 			success(list);
 		}
 

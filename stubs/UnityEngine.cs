@@ -1,6 +1,7 @@
-// Stand-in for the Unity engine (namespaces UnityEngine and UnityEngine.SceneManagement): only the
-// members the game's scripts call, plus what a host needs to run them (Engine: build objects, run
-// frames, quit; SceneManager: scene builders by name). It renders nothing and plays nothing.
+// Stand-in for the Unity engine (namespaces UnityEngine, UnityEngine.SceneManagement and
+// UnityEngine.UI): only the members the game's scripts call, plus what a host needs to run them
+// (Engine: build objects, run frames, quit; SceneManager: scene builders by name). It renders
+// nothing and plays nothing.
 using System;
 using System.Buffers.Binary;
 using System.Collections;
@@ -27,10 +28,7 @@ namespace UnityEngine {
 		public override int GetHashCode() { return base.GetHashCode(); }
 
 		public static void Destroy(GameObject obj) { obj.DestroyNow(); }
-		public static void DontDestroyOnLoad(GameObject target) {
-			while (target.transform.parent != null) target = target.transform.parent.gameObject;
-			target.persistent = true;
-		}
+		public static void DontDestroyOnLoad(GameObject target) { target.persistent = true; }
 	}
 
 	public class GameObject : Object {
@@ -272,11 +270,11 @@ namespace UnityEngine {
 		/// <summary>
 		/// Messages are found by name, private ones too. An exception is logged, as Unity does.
 		/// </summary>
-		internal static object Send(MonoBehaviour mb, string message, params object[] args) {
+		internal static object Send(MonoBehaviour mb, string message) {
 			var method = mb.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 			if (method == null) return null;
 			try {
-				return method.Invoke(mb, args);
+				return method.Invoke(mb, null);
 			}
 			catch (TargetInvocationException e) {
 				Debug.LogError(e.InnerException);
@@ -489,13 +487,14 @@ namespace UnityEngine {
 		public void RemoveListener(UnityAction call) { listeners.Remove(call); }
 
 		/// <summary>
-		/// A listener that throws is logged and the others still run, as in Unity.
+		/// As Unity's event system does with a click handler: a listener that throws is logged and
+		/// the listeners after it don't run.
 		/// </summary>
 		public void Invoke() {
-			foreach (var call in listeners.ToArray()) {
-				try { call(); }
-				catch (Exception e) { Debug.LogError(e); }
+			try {
+				foreach (var call in listeners.ToArray()) call();
 			}
+			catch (Exception e) { Debug.LogError(e); }
 		}
 	}
 }

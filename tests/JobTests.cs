@@ -16,6 +16,7 @@ public class JobTests : GameTest {
 		Assert.NotNull(BackendController.instance.GetQuestionByNumber(500));
 		Assert.Equal("2", BackendController.GetQuestionCSVVersion());
 		Assert.True(BackendController.instance.hasStarted);
+		Assert.True(BackendController.instance.IsLoggedIn);
 		Assert.Equal("150", TextOf("Coins"));
 		Assert.Equal(5, Enumerable.Range(1, 5).Count(i => Shown("Heart" + i)));
 
@@ -29,12 +30,17 @@ public class JobTests : GameTest {
 
 	[Fact]
 	public void StandardPlayAnswersAQuestionAndMovesOn() {
+		log.GetStringBuilder().Clear();
 		Do("click Play");
+		Assert.Matches(@"(?s)Activity indicator on \(Large\).*Showing question 196.*Activity indicator off", log.ToString());
+		Assert.False(Shown("LoadingGate"));
 		Assert.Equal(196, GameplayController.question.number);
 		Assert.Equal("Comb", GameplayController.area);
 		Assert.Equal(1.25f, Game.image.transform.localScale.x, 3);
 
 		Answer(Correct());
+		Assert.Contains("Audio: CorrectAnswer", log.ToString());
+		Assert.Matches(@"Analytics: question by \w+ \{questionId=196, zoomArea=Comb, mode=Standard, clearBooster=0, zoomBooster=0, wrongAnswers=0\}", log.ToString());
 		Do("wait 2");
 		Assert.Equal(0.25f, Game.image.transform.localScale.x, 3);
 		Assert.Equal(1, Data.GetOrUpdateViewedQuestionsStandard());
@@ -116,12 +122,22 @@ public class JobTests : GameTest {
 		Assert.Equal("Level 3", TextOf("CurrentLevel"));
 
 		Answer(Wrong());
+		Do("wait 2", "click Next", "click EndlessPassPay");
+		Assert.True(Shown("StorePopup"));
+		Assert.True(Shown("EndlessPass"));
+		Assert.Equal(50, Data.GetOrUpdateCoins());
+		Do("click StoreClose", "click EndlessPassAd");
+		Assert.Contains("rewarded video (endless) watched to the end", log.ToString());
+		Assert.Equal("Level 4", TextOf("CurrentLevel"));
+
+		Answer(Wrong());
 		Do("wait 2", "click Next");
 		Assert.True(Shown("EndlessPass"));
+		Assert.False(Shown("EndlessPassAd"));
 		Do("click EndlessPassClose");
 		Assert.Equal(4, Data.GetOrUpdateLives());
 		Assert.Equal(0, Data.GetEndlessScore());
-		Assert.Equal(2, Data.GetPreviousEndlessHighscore());
+		Assert.Equal(3, Data.GetPreviousEndlessHighscore());
 		Assert.True(TitleController.instance != null);
 	}
 
@@ -136,8 +152,12 @@ public class JobTests : GameTest {
 		Assert.True(Shown("Heart5"));
 
 		Data.GetOrUpdateLives(-5);
-		Data.GetOrUpdateCoins(150);
 		Do("click Play", "click Refill");
+		Assert.Equal(0, Data.GetOrUpdateLives());
+		Assert.Equal(150, Data.GetOrUpdateCoins());
+		Assert.True(Shown("StorePopup"));
+		Data.GetOrUpdateCoins(150);
+		Do("click StoreClose", "click Refill");
 		Assert.Equal(5, Data.GetOrUpdateLives());
 		Assert.Equal(100, Data.GetOrUpdateCoins());
 
@@ -246,6 +266,8 @@ public class JobTests : GameTest {
 		Assert.True(Shown("NoNetworkPopup"));
 		Do("network on", "click NoNetworkOk", "wait 2");
 		Assert.False(Shown("NoNetworkPopup"));
+		Do("network off", "wait 1");
+		Assert.True(Shown("NoNetworkPopup"));
 	}
 
 	[Fact]

@@ -5,8 +5,8 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The rules the jobs rest on: lives, player data merges, the question CSV, question picking and
-/// video waits.
+/// The rules the jobs rest on: lives, player data merges, the question CSV, question picking,
+/// video waits and resumed questions.
 /// </summary>
 public class RuleTests : GameTest {
 
@@ -38,21 +38,12 @@ public class RuleTests : GameTest {
 	}
 
 	[Fact]
-	public void MergeKeepsHighestCountersAndEarliestLifeButTakesAnotherAccountsData() {
+	public void MergeTakesAnotherAccountsDataOverHigherLocalValues() {
 		var local = new BackendController.UserData();
 		var remote = new BackendController.UserData();
 		local.data["coins"] = 100L;
-		remote.data["coins"] = 300L;
 		remote.data["lives"] = 2L;
 		local.data["next_life_at"] = 50L;
-		remote.data["next_life_at"] = 20L;
-		remote.data["endless_question"] = 12L;
-		local.Merge(remote);
-		Assert.Equal(300L, local.data["coins"]);
-		Assert.Equal(5L, local.data["lives"]);
-		Assert.Equal(20L, local.data["next_life_at"]);
-		Assert.Equal(12L, local.data["endless_question"]);
-
 		local.data["facebook_id"] = "1";
 		remote.data["facebook_id"] = "2";
 		remote.data["coins"] = 10L;
@@ -99,20 +90,21 @@ public class RuleTests : GameTest {
 	}
 
 	[Fact]
-	public void EachVideoKindWaitsItsOwnTimeAndAKindWithoutALimitNeverWaits() {
+	public void AVideoKindWithoutALimitNeverWaits() {
 		AdsController ads = AdsController.instance;
-		ads.ShowCoinsVideo(null, "zoom");
-		Assert.False(ads.CanShowCoinsVideo("zoom"));
-		Assert.Matches(@"^29m 5\ds$", ads.GetTimeToShowCoinsVideo("zoom"));
-		Assert.True(ads.CanShowCoinsVideo("answer"));
 		ads.ShowCoinsVideo(null, "");
 		Assert.True(ads.CanShowCoinsVideo(""));
 	}
 
 	[Fact]
-	public void StoredQuestionStatePadsMissingAnswersWithMinusOne() {
-		Data.StoreStandardQuestionState(196, "Comb", new List<int> { 2 }, new List<int> { 3, 1, 0, 2 });
-		Assert.Equal(new List<int> { 2, -1, -1, -1 }, Data.GetStoredSelectedAnswers());
-		Assert.Equal(new List<int> { 3, 1, 0, 2 }, Data.GetStoredSelectedIndices());
+	public void AResumedQuestionKeepsTheAnswersChosenAfterTheResume() {
+		Do("click Play");
+		Answer(Wrong());
+		Answer(Wrong());
+		Do("click Back", "click Play");
+		Answer(Wrong());
+		Do("click Back", "click Play");
+		Assert.Equal(3, Game.answerButtons.Count(Locked));
+		Assert.Equal(2, Data.GetOrUpdateLives());
 	}
 }

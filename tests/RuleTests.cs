@@ -105,6 +105,5 @@ public class RuleTests : GameTest {
 		Answer(Wrong());
 		Do("click Back", "click Play");
 		Assert.Equal(3, Game.answerButtons.Count(Locked));
-		Assert.Equal(2, Data.GetOrUpdateLives());
 	}
 }

@@ -15,7 +15,7 @@ public static class Program {
 	public const float FrameTime = 1f / 30;
 
 	public static void Main(string[] args) {
-		Start(args.Length > 0 ? args[0] : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "animal-quiz"));
+		Start(args.Length > 0 ? args[0] : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "animal-quiz"), args.Length > 1 ? args[1] : null);
 		Console.WriteLine(Screen());
 		string line;
 		while ((line = Console.ReadLine()) != null && line.Trim() != "quit") {
@@ -26,12 +26,12 @@ public static class Program {
 	}
 
 	/// <summary>
-	/// Points the game at its data folder and at the content host in stubs/content, makes the
-	/// persistent controllers, loads the title and runs half a second of frames.
+	/// Points the game at its data folder and at the content host, by default stubs/content, makes
+	/// the persistent controllers, loads the title and runs half a second of frames.
 	/// </summary>
-	public static void Start(string dataPath) {
+	public static void Start(string dataPath, string contentHost = null) {
 		Application.persistentDataPath = dataPath;
-		Settings.contentHost = new Uri(Path.Combine(AppContext.BaseDirectory, "content") + "/").AbsoluteUri;
+		Settings.contentHost = contentHost ?? new Uri(Path.Combine(AppContext.BaseDirectory, "content") + "/").AbsoluteUri;
 		BillingStore.Catalog["coins_500"] = "$0.99";
 		BillingStore.Catalog["coins_1500"] = "$1.99";
 		SceneManager.Register("Title", BuildTitle);

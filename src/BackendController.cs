@@ -105,10 +105,10 @@ public class BackendController : MonoBehaviour {
 				// Reload new questions into memory
 				if (!LoadQuestionsFromUpdatedCSV()) {
 					PlayerPrefs.SetString("QuestionXMLVersion", questionCSVVersion);
-
-					// Draw next question
-					GetRandomQuestion(null);
 				}
+
+				// Draw next question
+				GetRandomQuestion(null);
 
 			} else {
 
@@ -624,7 +624,7 @@ public class BackendController : MonoBehaviour {
 							Debug.LogWarning("Saved questions CSV file: "+filename);
 
 							// Store XML version in player prefs
-							PlayerPrefs.SetString("QuestionXMLVersion", v);
+							PlayerPrefs.SetString("QuestionXMLVersion", v.Trim());
 
 
 
@@ -792,7 +792,7 @@ public class BackendController : MonoBehaviour {
 				}
 			} else {
 				// Retry
-				GetRandomQuestion(callback);
+				GetRandomQuestion(callback, endlessMode);
 			}
 		});
 
@@ -1124,7 +1124,8 @@ public class BackendController : MonoBehaviour {
 	IEnumerator _LoadTextFromURL(string _url, Action<string, string> callback) {
 		WWW www = new WWW(_url);
 		yield return www;
-		string text = www.text;
+		// A failed download hands on null, not the error page's body.
+		string text = string.IsNullOrEmpty(www.error) ? www.text : null;
 
 		try {
 			if (callback != null) {
@@ -2349,7 +2350,7 @@ public class BackendController : MonoBehaviour {
 		/// example, a,b becomes "a,b" and say "hi" becomes say ""hi"".
 		/// </summary>
 		private string ToCSVValue(string s) {
-			return (s.IndexOf(',') > 0 ? "\"" : String.Empty) + s.Replace("\"","\"\"") + (s.IndexOf(',') > 0 ? "\"" : String.Empty);
+			return (s.IndexOf(',') >= 0 ? "\"" : String.Empty) + s.Replace("\"","\"\"") + (s.IndexOf(',') >= 0 ? "\"" : String.Empty);
 		}
 
 

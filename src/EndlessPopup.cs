@@ -18,6 +18,7 @@ public class EndlessPopup : MonoBehaviour
     System.Action<bool> callback;
     Coroutine task;
     bool didUseAd;
+    string scoreTemplate;
 
     public void Show(System.Action<bool> callback)
     {
@@ -33,9 +34,10 @@ public class EndlessPopup : MonoBehaviour
         }
         if (scoreText2 != null)
         {
-            // Every "1" in the current label text is replaced, so the label must hold the
-            // placeholder when this runs.
-            scoreText2.text = scoreText2.text.Replace("1", (score2+1).ToString());
+            // Every "1" in the label's first text, kept as the template, is replaced, so a popup
+            // shown again starts from the placeholder.
+            if (scoreTemplate == null) scoreTemplate = scoreText2.text;
+            scoreText2.text = scoreTemplate.Replace("1", (score2+1).ToString());
         }
     }
 

@@ -320,10 +320,13 @@ public class GameplayController : MonoBehaviour {
 
 	IEnumerator _ZoomBoosterAnim(float targetScale = -1) {
 
-		// Calls made during a running animation are dropped, so a correct answer that arrives
-		// mid-zoom will not reach full view.
-		if (animatingZoom) {
+		// A booster step asked for during a running animation is dropped; the full view asked for
+		// on answering waits for it to end.
+		if (animatingZoom && targetScale <= 0) {
 			yield break;
+		}
+		while (animatingZoom) {
+			yield return new WaitForFixedUpdate();
 		}
 		animatingZoom = true;
 
@@ -435,7 +438,7 @@ public class GameplayController : MonoBehaviour {
 			a.SetClicked();
 			a.gameObject.SetActive(false);
 			// Cleared answers go into answersSelected, so a resumed question keeps them marked as
-			// clicked. DoAnalytics counts them through the inactive button.
+			// clicked. DoAnalytics counts them through the inactive button, not as wrong answers.
 			answersSelected.Add(a.displayIndex);
 		}
 
@@ -502,7 +505,7 @@ public class GameplayController : MonoBehaviour {
 			if (!a.gameObject.activeSelf) {
 				clearBooster++;
 			}
-			if (a.clicked && !a._correct) {
+			else if (a.clicked && !a._correct) {
 				wrongAnswers++;
 			}
 		}

@@ -403,9 +403,17 @@ namespace UnityEngine {
 		public string error { get; }
 		public string text { get { return System.Text.Encoding.UTF8.GetString(bytes); } }
 
+		/// <summary>
+		/// An HTTP error status sets error and keeps the response body as the text.
+		/// </summary>
 		public WWW(string url) {
 			try {
-				bytes = url.StartsWith("file://") ? File.ReadAllBytes(new Uri(url).LocalPath) : http.GetByteArrayAsync(url).GetAwaiter().GetResult();
+				if (url.StartsWith("file://")) bytes = File.ReadAllBytes(new Uri(url).LocalPath);
+				else {
+					var response = http.GetAsync(url).GetAwaiter().GetResult();
+					bytes = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
+					if (!response.IsSuccessStatusCode) error = (int)response.StatusCode + " " + response.ReasonPhrase;
+				}
 			}
 			catch (Exception e) {
 				error = e.Message;

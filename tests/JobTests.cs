@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
@@ -26,6 +29,24 @@ public class JobTests : GameTest {
 		Program.Start(dataPath);
 		Assert.Contains("found newer version stored", log.ToString());
 		Assert.DoesNotContain("Saved questions CSV file", log.ToString());
+
+		// A content host that has version 3 but fails the question set with an error page.
+		using var host = new HttpListener();
+		host.Prefixes.Add("http://localhost:" + (49152 + System.Random.Shared.Next(10000)) + "/");
+		host.Start();
+		Task.Run(() => {
+			while (host.IsListening) {
+				HttpListenerContext c = host.GetContext();
+				bool version = c.Request.Url.AbsolutePath.EndsWith("version.txt");
+				c.Response.StatusCode = version ? 200 : 500;
+				c.Response.Close(Encoding.UTF8.GetBytes(version ? "3" : "Internal Server Error"), false);
+			}
+		});
+		Engine.Quit();
+		Engine.Reset();
+		Program.Start(dataPath, host.Prefixes.First());
+		Assert.Equal("2", BackendController.GetQuestionCSVVersion());
+		Assert.NotNull(BackendController.instance.GetQuestionByNumber(500));
 	}
 
 	[Fact]
@@ -139,6 +160,16 @@ public class JobTests : GameTest {
 		Assert.Equal(0, Data.GetEndlessScore());
 		Assert.Equal(3, Data.GetPreviousEndlessHighscore());
 		Assert.True(TitleController.instance != null);
+
+		// A second click on Next shows the popup again, with the same level.
+		Do("click Endless", "click EndlessIntroClose");
+		for (int level = 1; level <= 10; level++) {
+			Answer(Correct());
+			Do("wait 2", "click Next");
+		}
+		Answer(Wrong());
+		Do("wait 2", "click Next", "click Next");
+		Assert.Equal("New best: level 11!", TextOf("EndlessPassMessage"));
 	}
 
 	[Fact]

@@ -337,16 +337,16 @@ public class GameplayController : MonoBehaviour {
 		// Each booster step removes an equal share of the extra zoom. Example: initialScale 5 with
 		// 5 steps gives 0.8 per step, so step 2 goes from 4.2 to 3.4.
 		float startStepScale = (initialScale - 1f) / zoomBoosterSteps;
-		float startZip = curZoomBoosterStep <= 0 ? initialScale : initialScale - startStepScale * (curZoomBoosterStep - 1);
+		float startScale = curZoomBoosterStep <= 0 ? initialScale : initialScale - startStepScale * (curZoomBoosterStep - 1);
 
 		while (t < 1f) {
 			float initialStepScale = (initialScale - 1f) / zoomBoosterSteps;
-			float zip = initialScale - (initialStepScale * curZoomBoosterStep);
+			float endScale = initialScale - (initialStepScale * curZoomBoosterStep);
 
 			// A positive targetScale (1 on answering) overrides the step target to show the whole
 			// image.
 			if (targetScale > 0) {
-				zip = targetScale;
+				endScale = targetScale;
 			}
 
 			// Steps of 0.03 per fixed update give about 34 frames. The sine curve eases the motion
@@ -358,17 +358,17 @@ public class GameplayController : MonoBehaviour {
 
 			float curve = Mathf.Sin(t * Mathf.PI / 2f);
 
-			float finalZip = startZip + (zip - startZip) * curve;
+			float scale = startScale + (endScale - startScale) * curve;
 
-			rt.localScale = new Vector3(finalZip * (1f/oversample), finalZip * (1f/oversample), 1);
-			float outX = (zoomX - 0.5f) * -2 * (imageWidth / 2) * finalZip;
-			float outY = (zoomY - 0.5f) * 2 * (imageHeight / 2) * finalZip;
+			rt.localScale = new Vector3(scale * (1f/oversample), scale * (1f/oversample), 1);
+			float outX = (zoomX - 0.5f) * -2 * (imageWidth / 2) * scale;
+			float outY = (zoomY - 0.5f) * 2 * (imageHeight / 2) * scale;
 
-			float minX = outX - (imageWidth / 2) * finalZip;
-			float minY = outY - (imageHeight / 2) * finalZip;
+			float minX = outX - (imageWidth / 2) * scale;
+			float minY = outY - (imageHeight / 2) * scale;
 
-			float maxX = outX + (imageWidth / 2) * finalZip;
-			float maxY = outY + (imageHeight / 2) * finalZip;
+			float maxX = outX + (imageWidth / 2) * scale;
+			float maxY = outY + (imageHeight / 2) * scale;
 
 			// Clamps the scaled image so its edges never come inside the frame, which stops empty
 			// space from showing at low zoom.
@@ -386,8 +386,7 @@ public class GameplayController : MonoBehaviour {
 				outY += ((imageHeight / 2) - maxY);
 			}
 
-			float tfactor = 1f;
-			rt.localPosition = new Vector3(outX * tfactor, outY * tfactor, 0);
+			rt.localPosition = new Vector3(outX, outY, 0);
 
 			yield return new WaitForFixedUpdate();
 		}
@@ -618,12 +617,8 @@ public class GameplayController : MonoBehaviour {
 		}
 		else if (mode == Mode.Endless) {
 
-			long hs = data.GetOrSetEndlessHighscore();
-			long s = data.GetEndlessScore();
-
-			long n = data.GetOrSetEndlessHighscore();
-			long o = data.GetPreviousEndlessHighscore();
-			long newScore = data.GetEndlessScore();
+			long highscore = data.GetOrSetEndlessHighscore();
+			long previousHighscore = data.GetPreviousEndlessHighscore();
 
 			if (!lastAnswerCorrect) {
 
@@ -631,14 +626,14 @@ public class GameplayController : MonoBehaviour {
 				// A wrong endless answer shows the pass popup if this run beat the previous best.
 				// A false result means a life is spent, the run resets and the game returns to the
 				// title. A true result marks the question viewed and continues.
-				if (n > o) {
+				if (highscore > previousHighscore) {
 					popup = endlessPassPopup;
 				}
 
 				popup.Show((result) => {
 					
 					if (!result) {
-						int lives = data.GetOrUpdateLives(-1, false);
+						data.GetOrUpdateLives(-1, false);
 						data.RestartEndlessScoring();
 						PlayerPrefs.SetInt("DidUseEndlessAd", 0);
 						OnBackButton();
@@ -705,11 +700,11 @@ public class GameplayController : MonoBehaviour {
 
 		// Every button under MasterContainer gets a click sound, including inactive ones through
 		// the true argument. Answer buttons are skipped.
-		foreach (Button backButton in GameObject.Find("MasterContainer").GetComponentsInChildren<Button>(true)) {
-			if (backButton.gameObject.GetComponent<AnswerButton>() != null) {
+		foreach (Button button in GameObject.Find("MasterContainer").GetComponentsInChildren<Button>(true)) {
+			if (button.gameObject.GetComponent<AnswerButton>() != null) {
 				continue;
 			}
-			backButton.onClick.AddListener(delegate() {
+			button.onClick.AddListener(delegate() {
 				AudioController.instance.PlaySFX("ButtonClick");
 			});
 		}

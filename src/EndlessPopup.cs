@@ -25,19 +25,19 @@ public class EndlessPopup : MonoBehaviour
         this.callback = callback;
         gameObject.SetActive(true);
         var myUserData = BackendController.instance.myUserData;
-        long score = myUserData.GetOrSetEndlessHighscore();
-        long score2 = myUserData.GetEndlessScore();
+        myUserData.GetOrSetEndlessHighscore();
+        long score = myUserData.GetEndlessScore();
         if (scoreText1 != null)
         {
             // Shows the next level, one past the stored endless score; a score of 4 shows 5.
-            scoreText1.text = (score2+1).ToString();
+            scoreText1.text = (score+1).ToString();
         }
         if (scoreText2 != null)
         {
             // Every "1" in the label's first text, kept as the template, is replaced, so a popup
             // shown again starts from the placeholder.
             if (scoreTemplate == null) scoreTemplate = scoreText2.text;
-            scoreText2.text = scoreTemplate.Replace("1", (score2+1).ToString());
+            scoreText2.text = scoreTemplate.Replace("1", (score+1).ToString());
         }
     }
 
@@ -121,24 +121,18 @@ public class EndlessPopup : MonoBehaviour
 
     IEnumerator UpdateAdTimer()
     {
-        var ab = adButton;
-
         while (true)
         {
             if (AdsController.instance.CanShowCoinsVideo("endless"))
             {
-                var timeStr = "FREE";
                 if (adText != null)
                 {
-                    if (!string.IsNullOrEmpty(timeStr))
-                    {
-                        adText.text = timeStr;
-                    }
+                    adText.text = "FREE";
                 }
                 
-                if (ab != null)
+                if (adButton != null)
                 {
-                    ab.interactable = true;
+                    adButton.interactable = true;
                 }
             }
             else
@@ -152,9 +146,9 @@ public class EndlessPopup : MonoBehaviour
                     }
                 }
                 
-                if (ab != null)
+                if (adButton != null)
                 {
-                    ab.interactable = false;
+                    adButton.interactable = false;
                 }
             }
 
@@ -162,18 +156,18 @@ public class EndlessPopup : MonoBehaviour
             // says.
             if (didUseAd)
             {
-                if (ab != null)
+                if (adButton != null)
                 {
-                    if(ab.gameObject.activeSelf)
-                        ab.gameObject.SetActive(false);
+                    if(adButton.gameObject.activeSelf)
+                        adButton.gameObject.SetActive(false);
                 }
             }
             else
             {
-                if(ab != null)
+                if(adButton != null)
                 {
-                    if(!ab.gameObject.activeSelf)
-                        ab.gameObject.SetActive(true);
+                    if(!adButton.gameObject.activeSelf)
+                        adButton.gameObject.SetActive(true);
                 }
             }
 

@@ -16,8 +16,8 @@ public class NoMoreLivesPopup : MonoBehaviour {
 	public StorePopup storePopup;
 	public int cost = 200;
 	private System.Action callback;
-	private Coroutine task1;
-	private Coroutine task2;
+	private Coroutine timerTask;
+	private Coroutine adTimerTask;
 
 
 	/// <summary>
@@ -134,15 +134,13 @@ public class NoMoreLivesPopup : MonoBehaviour {
 	}
 
 	IEnumerator UpdateAdTimer() {
-		Button adButton = watchAdButton;
 		while (true) {
 			if (AdsController.instance.CanShowCoinsVideo("lives")) {
-				string ts = "FREE";
-				if (adText != null && !string.IsNullOrEmpty(ts)) {
-					adText.text = ts;
+				if (adText != null) {
+					adText.text = "FREE";
 				}
-				if (adButton != null) {
-					adButton.interactable = true;
+				if (watchAdButton != null) {
+					watchAdButton.interactable = true;
 				}
 			}
 			else {
@@ -150,8 +148,8 @@ public class NoMoreLivesPopup : MonoBehaviour {
 				if (adText != null && !string.IsNullOrEmpty(ts)) {
 					adText.text = ts;
 				}
-				if (adButton != null) {
-					adButton.interactable = false;
+				if (watchAdButton != null) {
+					watchAdButton.interactable = false;
 				}
 			}
 
@@ -164,19 +162,19 @@ public class NoMoreLivesPopup : MonoBehaviour {
 	/// hide, so at most one pair runs at a time.
 	/// </summary>
 	void OnEnable() {
-		task1 = StartCoroutine(UpdateTimer());
-		task2 = StartCoroutine(UpdateAdTimer());
+		timerTask = StartCoroutine(UpdateTimer());
+		adTimerTask = StartCoroutine(UpdateAdTimer());
 	}
 
 	void OnDisable() {
-		if (task1 != null) {
-			StopCoroutine(task1);
+		if (timerTask != null) {
+			StopCoroutine(timerTask);
 		}
-		if (task2 != null) {
-			StopCoroutine(task2);
+		if (adTimerTask != null) {
+			StopCoroutine(adTimerTask);
 		}
-		task1 = null;
-		task2 = null;
+		timerTask = null;
+		adTimerTask = null;
 	}
 
 	void Start () {

@@ -48,9 +48,8 @@ public class StoreButton : MonoBehaviour {
 		Button b = this.gameObject.GetComponent<Button>();
 		while (true) {
 			if (AdsController.instance.CanShowCoinsVideo("coins")) {
-				string ts = "+10 Free Coins";
-				if (costText != null && !string.IsNullOrEmpty(ts)) {
-					costText.text = ts;
+				if (costText != null) {
+					costText.text = "+10 Free Coins";
 				}
 				if (b != null) b.interactable = true;
 			}

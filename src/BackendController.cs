@@ -79,7 +79,7 @@ public class BackendController : MonoBehaviour {
 
 	void Start() {
 
-		FacebookController.instance.LoginEvent += Instance_LoginEvent;
+		FacebookController.instance.LoginEvent += OnFacebookLoginEvent;
 
 		// Load previously downloaded questions
 		if (!LoadQuestionsFromUpdatedCSV()) {
@@ -96,7 +96,7 @@ public class BackendController : MonoBehaviour {
 		string questionCSVVersion = GetQuestionCSVVersion();
 		// The first random question is drawn after the version check finishes, so it comes from
 		// the newest loaded set.
-		FetchNewQuestionsFromDatabase((bool hasNewQuestions) => {
+		FetchNewQuestionsFromContentHost((bool hasNewQuestions) => {
 
 
 			if (hasNewQuestions) {
@@ -140,14 +140,14 @@ public class BackendController : MonoBehaviour {
 	void OnDestroy() {
 
 		if (FacebookController.instance != null) {
-			FacebookController.instance.LoginEvent -= Instance_LoginEvent;
+			FacebookController.instance.LoginEvent -= OnFacebookLoginEvent;
 		}
 
 	}
 
 
 
-	void Instance_LoginEvent (bool success, string token)
+	void OnFacebookLoginEvent (bool success, string token)
 	{
 
 		if(success && !string.IsNullOrEmpty(token)) {
@@ -549,7 +549,7 @@ public class BackendController : MonoBehaviour {
 		var questionsByNumber = new Dictionary<int, Question>();
 
 
-		var questions = new List<Dictionary<string, string>>();
+		var questionLines = new List<Dictionary<string, string>>();
 
 		int n = 0;
 		foreach (var line in lines) {
@@ -561,10 +561,10 @@ public class BackendController : MonoBehaviour {
 
 			// The pending group is flushed before the current row is added, because this row
 			// belongs to the next question.
-			if ( !string.IsNullOrEmpty(line["Image URL"]) && (questions.Count > 0)) {
+			if ( !string.IsNullOrEmpty(line["Image URL"]) && (questionLines.Count > 0)) {
 				// Create question and add to dictionary
-				var q = new Question(questions);
-				questions.Clear();
+				var q = new Question(questionLines);
+				questionLines.Clear();
 
 				if (q.valid) {
 					questionsByNumber[q.number] = q;
@@ -574,7 +574,7 @@ public class BackendController : MonoBehaviour {
 
 			if (line.Count > 0) {
 				// Append to current question
-				questions.Add(line);
+				questionLines.Add(line);
 				n++;
 			}
 
@@ -582,8 +582,8 @@ public class BackendController : MonoBehaviour {
 		}
 
 		// Finish
-		if (questions.Count > 0) {
-			var q = new Question(questions);
+		if (questionLines.Count > 0) {
+			var q = new Question(questionLines);
 			if (q.valid) {
 				questionsByNumber[q.number] = q;
 			}
@@ -598,7 +598,7 @@ public class BackendController : MonoBehaviour {
 	/// version and contains no "html", which rejects page responses. The version is stored only
 	/// after the file was written. Callback is true only in that case.
 	/// </summary>
-	private void FetchNewQuestionsFromDatabase(System.Action<bool> callback) {
+	private void FetchNewQuestionsFromContentHost(System.Action<bool> callback) {
 
 		// Check if content version has changed first
 		LoadTextFromURL(Settings.contentHost+"zoomtriviaanimalsquestionversion.txt", (string vUrl, string v) => {
@@ -623,7 +623,7 @@ public class BackendController : MonoBehaviour {
 
 							Debug.LogWarning("Saved questions CSV file: "+filename);
 
-							// Store XML version in player prefs
+							// Store the CSV version in player prefs
 							PlayerPrefs.SetString("QuestionXMLVersion", v.Trim());
 
 
@@ -889,7 +889,7 @@ public class BackendController : MonoBehaviour {
 		// Iterate all csv input lines					
 
 
-		List<string> data = new List<string>();
+		List<string> headers = new List<string>();
 
 		for( int line = 0; line < csvlines.Length; line++ ) {
 
@@ -902,7 +902,7 @@ public class BackendController : MonoBehaviour {
 			// Split line with .csv format
 
 			bool quoted = false;
-			string data2 = string.Empty;
+			string field = string.Empty;
 			List<string> columns = new List<string>();
 
 
@@ -926,7 +926,7 @@ public class BackendController : MonoBehaviour {
 				}
 
 				for (int q=0; q<quoteCount/2; q++) {
-					data2 += '"';
+					field += '"';
 				}
 
 				if ((i < l.Length)) {
@@ -934,22 +934,22 @@ public class BackendController : MonoBehaviour {
 					// hardest)" stays one header name.
 					if ((l[i]==',') && (!quoted)) {
 
-						columns.Add(data2);
-						data2 = string.Empty;
+						columns.Add(field);
+						field = string.Empty;
 
 					} else {
 
 						// Append character
-						data2 = data2 + l[i];
+						field = field + l[i];
 					}
 				} else {
-					columns.Add(data2);
-					data2 = string.Empty;
+					columns.Add(field);
+					field = string.Empty;
 				}
 
 				// Append last column
 				if ( i == (l.Length-1)  ) {
-					columns.Add(data2);
+					columns.Add(field);
 				}
 
 
@@ -959,14 +959,14 @@ public class BackendController : MonoBehaviour {
 
 			// First line is the header
 			if (line == 0) {
-				data.AddRange(columns);
+				headers.AddRange(columns);
 			} else {
 				// Build dictionary
 
 				bool everything_ok = true;
 
 				Dictionary<string, string> dict = new Dictionary<string, string>();
-				for (int col=0; col<data.Count; col++) {
+				for (int col=0; col<headers.Count; col++) {
 
 					if (col >= columns.Count) {
 						everything_ok = false;
@@ -974,7 +974,7 @@ public class BackendController : MonoBehaviour {
 					}
 
 
-					string key = data[col];
+					string key = headers[col];
 					string val = columns[col];
 
 					dict[key] = val;
@@ -1648,7 +1648,6 @@ public class BackendController : MonoBehaviour {
 
 			// player_id always comes from the remote copy, and facebook_id always comes from the
 			// current Facebook state; other profile fields keep their local values.
-			var local_id = (data["player_id"] as string);
 			var local_fb_id = (data["facebook_id"] as string);
 
 			var remote_id = (remote.data["player_id"] as string);
@@ -1714,16 +1713,16 @@ public class BackendController : MonoBehaviour {
 
 			// From facebook user id
 			if (data.ContainsKey("facebook_id") && !string.IsNullOrEmpty(data["facebook_id"] as string)) {
-				var __facebook_id = data["facebook_id"] as string;
-				if (!__facebook_id.ToLower().Equals("unknown") && !__facebook_id.ToLower().Equals("none")) {
+				var facebook_id = data["facebook_id"] as string;
+				if (!facebook_id.ToLower().Equals("unknown") && !facebook_id.ToLower().Equals("none")) {
 					_url = FacebookController.instance.GetPhotoURLForUser(data["facebook_id"] as string);
 				}
 			}
 
 			// Direct URL
 			if (data.ContainsKey("photo_url") && !string.IsNullOrEmpty(data["photo_url"] as string)) {
-				var __photo_url = data["photo_url"] as string;
-				if (!__photo_url.ToLower().Equals("unknown") && !__photo_url.ToLower().Equals("none")) {
+				var photo_url = data["photo_url"] as string;
+				if (!photo_url.ToLower().Equals("unknown") && !photo_url.ToLower().Equals("none")) {
 					_url = (data["photo_url"] as string);
 				}
 			}
@@ -1838,7 +1837,6 @@ public class BackendController : MonoBehaviour {
 				return;
 			}
 
-			var local_id = (data["player_id"] as string);
 			var local_fb_id = (data["facebook_id"] as string);
 
 			var remote_id = (remote.data["player_id"] as string);
@@ -2062,9 +2060,7 @@ public class BackendController : MonoBehaviour {
 		}
 
 		public long GetPreviousEndlessHighscore() {
-			var prev = (long)data["prev_endless_highscore"];
-
-			return prev;
+			return (long)data["prev_endless_highscore"];
 		}
 
 		public void RestartEndlessScoring() {

@@ -107,15 +107,10 @@ public class BackendController : MonoBehaviour {
 					PlayerPrefs.SetString("QuestionXMLVersion", questionCSVVersion);
 				}
 
-				// Draw next question
-				GetRandomQuestion(null);
-
-			} else {
-
-
-				// Draw next question
-				GetRandomQuestion(null);			
 			}
+
+			// Draw next question
+			GetRandomQuestion(null);
 
 
 		});
